@@ -284,7 +284,7 @@ namespace MigratingCreatures
             // spin here for long.
             while (remaining > 0.0 && !group.Arrived && group.State == GroupState.Travelling && guard++ < 64)
             {
-                float legSpeed = group.Mode == TravelMode.Direct ? speed : speed * McConfig.RangingSpeedFactor.Value;
+                float legSpeed = group.Mode == TravelMode.Purposeful ? speed : speed * McConfig.RangingSpeedFactor.Value;
                 if (legSpeed <= 0.001f) break;
                 // This relies on RouteIndex being at least 1 while the group is not arrived.
                 // Route[RouteIndex - 1] is the start of the current leg and Route[RouteIndex] is
@@ -313,7 +313,7 @@ namespace MigratingCreatures
                     remaining -= firstTime;
                     group.LegSwitched = true;
                     if (TravelRules.SwitchesMidLeg(WorldSeed, group.GroupId, group.Reroutes, group.RouteIndex, travel))
-                        group.Mode = group.Mode == TravelMode.Direct ? TravelMode.Ranging : TravelMode.Direct;
+                        group.Mode = group.Mode == TravelMode.Purposeful ? TravelMode.Ranging : TravelMode.Purposeful;
                 }
                 else
                 {

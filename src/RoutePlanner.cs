@@ -329,7 +329,7 @@ namespace MigratingCreatures
             // than 0.2 m below the water level.
             if (WorldSampler.WaterLevel - h > 0.2f) { result.Water++; return false; }
             if (WorldSampler.LocalSlope(p, h) > McConfig.MaxSlopeDegrees.Value) { result.Slope++; return false; }
-            if (request.Entry.Avoid != BiomeFlags.None && ((int)WorldSampler.Biome(p) & (int)request.Entry.Avoid) != 0) { result.Avoid++; return false; }
+            if (request.Entry.Avoid != Heightmap.Biome.None && ((int)WorldSampler.Biome(p) & (int)request.Entry.Avoid) != 0) { result.Avoid++; return false; }
             if (WardIndex.Excluded(p)) { result.Ward++; return false; }
             return true;
         }
@@ -650,7 +650,7 @@ namespace MigratingCreatures
                 limit = Vector2.Distance(start, destination) * 1.6f + 300f;
                 maxRisePerMetre = Mathf.Tan(Mathf.Clamp(McConfig.MaxSlopeDegrees.Value, 5f, 85f) * Mathf.Deg2Rad);
                 wade = McConfig.WadeDepth.Value;
-                checkBiome = request.Entry.Avoid != BiomeFlags.None;
+                checkBiome = request.Entry.Avoid != Heightmap.Biome.None;
                 int span = Mathf.CeilToInt(Vector2.Distance(start, destination) / Cell);
                 // The expansion budget grows with the straight span: 1000 m is 42 cells, allowing
                 // 1500 + 1260 = 2760 expansions before the search gives up.

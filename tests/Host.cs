@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using UnityEngine;
+using Xunit;
+
+// The plug-in keeps static state and Harmony patches are global: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MigratingCreatures.Tests
+{
+    /// <summary>The loader's and the game's part for one test: a config folder, the plug-in, a world, frames.</summary>
+    internal sealed class Host : IDisposable
+    {
+        internal readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "mc-tests-" + Guid.NewGuid().ToString("N"));
+        internal readonly Terminal Console = new Terminal();
+        internal Plugin Plugin;
+        internal SavedWorld World;
+
+        /// <param name="files">File name and text written into the config folder before the plug-in loads.</param>
+        internal Host(params (string name, string text)[] files)
+        {
+            Directory.CreateDirectory(ConfigDir);
+            Paths.ConfigPath = ConfigDir;
+            foreach (var (name, text) in files) File.WriteAllText(Path.Combine(ConfigDir, name), text);
+            UnityEngine.Random.InitState(7);
+            Plugin = Chainloader.Load<Plugin>();
+        }
+
+        internal string PathOf(string name) => Path.Combine(ConfigDir, name);
+
+        /// <summary>Starts a world at the origin and runs frames until the director has loaded its state.</summary>
+        internal void StartWorld(int seed = 42, SavedWorld world = null)
+        {
+            World = world ?? new SavedWorld(seed);
+            GameWorld.Start(World, Vector3.zero);
+            for (int i = 0; i < 40 && !Director.Running; i++) Frames(1);
+            Assert.True(Director.Running);
+        }
+
+        internal void LeaveWorld()
+        {
+            GameWorld.Leave();
+            Frames(1);
+        }
+
+        internal void Frames(int count, float dt = 0.25f)
+        {
+            for (int i = 0; i < count; i++) Engine.Step(dt);
+        }
+
+        /// <summary>Types a line into the console and returns what it printed.</summary>
+        internal List<string> Type(string line)
+        {
+            int from = Console.m_lines.Count;
+            Console.TryRunCommand(line);
+            return Console.m_lines.GetRange(from, Console.m_lines.Count - from);
+        }
+
+        internal string TypeText(string line) => string.Join("\n", Type(line));
+
+        public void Dispose()
+        {
+            if (ZNet.instance != null) LeaveWorld();
+            UnityEngine.Object.Destroy(Plugin.gameObject);
+            try { Directory.Delete(ConfigDir, true); } catch (IOException) { }
+        }
+    }
+}
