@@ -113,7 +113,7 @@ internal sealed class BandDefinition
 /// </summary>
 internal static class BandTable
 {
-    internal const string FileName = "bradatro.valheim.migratingcreatures.bands.txt";
+    internal const string FileName = "kestrel.valheim.migratingcreatures.bands.txt";
     /// <summary>
     /// 639 is the union of the land biome flags, so Ocean is never forced into Avoid.
     /// </summary>

@@ -60,6 +60,17 @@ namespace MigratingCreatures.Tests
 
         internal string TypeText(string line) => string.Join("\n", Type(line));
 
+        /// <summary>What the loader's log and the console wrote to standard output while the action ran.</summary>
+        internal static string Output(Action action)
+        {
+            TextWriter before = System.Console.Out;
+            var captured = new StringWriter();
+            System.Console.SetOut(captured);
+            try { action(); }
+            finally { System.Console.SetOut(before); }
+            return captured.ToString();
+        }
+
         public void Dispose()
         {
             if (ZNet.instance != null) LeaveWorld();
