@@ -228,8 +228,7 @@ public class MonsterAI : BaseAI
             ZNetScene.instance.Destroy(gameObject);
             return;
         }
-        if (m_targetCreature != null && (m_targetCreature.IsDead() || Utils.DistanceXZ(m_targetCreature.transform.position, transform.position) > m_viewRange * 2f))
-            m_targetCreature = null;
+        if (m_targetCreature != null && m_targetCreature.IsDead()) m_targetCreature = null;
         if (m_targetCreature == null) m_targetCreature = FindEnemy();
         if (!m_attackPlayerObjects) m_targetStatic = null;
         else if (m_targetCreature == null && m_targetStatic == null) m_targetStatic = FindStructure();

@@ -31,10 +31,10 @@ namespace MigratingCreatures.Tests
         internal string PathOf(string name) => Path.Combine(ConfigDir, name);
 
         /// <summary>Starts a world at the origin and runs frames until the director has loaded its state.</summary>
-        internal void StartWorld(int seed = 42, SavedWorld world = null)
+        internal void StartWorld(int seed = 42, SavedWorld world = null, Vector2 player = default)
         {
             World = world ?? new SavedWorld(seed);
-            GameWorld.Start(World, Vector3.zero);
+            GameWorld.Start(World, new Vector3(player.x, 0f, player.y));
             for (int i = 0; i < 40 && !Director.Running; i++) Frames(1);
             Assert.True(Director.Running);
         }
@@ -43,6 +43,26 @@ namespace MigratingCreatures.Tests
         {
             GameWorld.Leave();
             Frames(1);
+        }
+
+        /// <summary>World time jumps ahead (as when sleeping), then the director runs one tick.</summary>
+        internal void Tick(double seconds)
+        {
+            ZNet.instance.SkipTime(seconds);
+            Director.RunTick();
+        }
+
+        internal void MovePlayer(Vector2 p)
+        {
+            Player.m_localPlayer.TeleportTo(new Vector3(p.x, WorldSampler.StandHeight(p), p.y), Quaternion.identity, false);
+        }
+
+        internal static MigrationGroup Spawn(string name, int count)
+        {
+            MigrationEntry entry = MigrationTable.Find(name) ?? BandTable.Find(name).Entry;
+            MigrationGroup group = Director.TryCreateGroup(entry, Vector2.zero, count, out string why);
+            Assert.True(group != null, why);
+            return group;
         }
 
         internal void Frames(int count, float dt = 0.25f)
