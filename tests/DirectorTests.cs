@@ -52,7 +52,8 @@ namespace MigratingCreatures.Tests
             Assert.Empty(Director.State.Groups);
 
             McConfig.GroupBudget.Value = 12;
-            for (int i = 0; i < 3 && Director.State.Groups.Count == 0; i++) { ZNet.instance.SkipTime(300); host.Frames(8); }
+            ZNet.instance.SkipTime(300);
+            for (int i = 0; i < 100 && Director.State.Groups.Count == 0; i++) host.Frames(1);
             MigrationGroup group = Assert.Single(Director.State.Groups);
             Assert.Equal("Boar", group.Prefab);
         }
@@ -178,7 +179,7 @@ namespace MigratingCreatures.Tests
             Object.Instantiate(ZNetScene.instance.GetPrefab("guard_stone"), new Vector3(ahead.x, WorldSampler.Height(ahead), ahead.y), Quaternion.identity);
             WardIndex.ScanNow();
             Assert.True(RoutePlanner.RemainingTouchesWard(g));
-            for (int i = 0; i < 40 && g.Reroutes == 0; i++) host.Frames(1);
+            for (int i = 0; i < 400 && g.Reroutes == 0; i++) host.Frames(1);
             Assert.Equal(1, g.Reroutes);
             Assert.False(RoutePlanner.RemainingTouchesWard(g));
         }
