@@ -381,9 +381,8 @@ public class SpawnSystem : MonoBehaviour
         {
             if (Utils.GetPrefabName(ai.gameObject) != prefab.name) continue;
             if (maxRange > 0f && Utils.DistanceXZ(ai.transform.position, center) > maxRange) continue;
-            if (eventCreaturesOnly && !(ai is MonsterAI m && m.IsEventCreature())) continue;
-            // Only tamed creatures breed.
-            if (procreationOnly && !ai.GetComponent<Character>().IsTamed()) continue;
+            // A breeding limit counts the whole population; other counts may ask for raid creatures only.
+            if (eventCreaturesOnly && !procreationOnly && !(ai is MonsterAI m && m.IsEventCreature())) continue;
             n++;
         }
         return n;
