@@ -15,12 +15,9 @@ namespace MigratingCreatures.Tests
         }
 
         /// <summary>A group brought in sight: the player stands 5 m from one of its creatures.</summary>
-        private static MigrationGroup Real(Host host, int count)
+        private static MigrationGroup NextToCreatures(Host host, int count)
         {
-            MigrationGroup g = Host.Spawn("Boar", count);
-            host.MovePlayer(g.WorldPos + new Vector2(40f, 0f));
-            host.Tick(1);
-            host.Frames(4);
+            MigrationGroup g = host.Real("Boar", count);
             Vector3 creature = ZDOMan.instance.GetZDO(g.Live.Keys.First()).GetPosition();
             host.MovePlayer(new Vector2(creature.x + 5f, creature.z));
             host.Frames(1);
@@ -120,7 +117,7 @@ namespace MigratingCreatures.Tests
             MigrationGroup g = Host.Spawn("Boar", 1);
             Assert.StartsWith("Group 1 has a new route: ", host.TypeText("mc_regen 1"));
             Assert.Equal(1, g.Reroutes);
-            Real(host, 1);
+            NextToCreatures(host, 1);
             Assert.Equal("Group 2 is real right now; walk away (or wait) until it is abstract again.", host.TypeText("mc_regen 2"));
         }
 
@@ -140,7 +137,7 @@ namespace MigratingCreatures.Tests
         {
             using var host = World();
             Assert.Equal("No migrant within 30 m.", host.TypeText("mc_hurt"));
-            Real(host, 1);
+            NextToCreatures(host, 1);
             Assert.Equal("Group 1 member 0 Boar: health 40 -> 25 of 40.", host.TypeText("mc_hurt 15"));
             Assert.Equal("Group 1 member 0 Boar: health 25 -> 1 of 40.", host.TypeText("mc_hurt 500"));
             Assert.Equal("Usage: mc_hurt [health]", host.TypeText("mc_hurt lots"));
@@ -151,7 +148,7 @@ namespace MigratingCreatures.Tests
         {
             using var host = World();
             Assert.Equal("No loaded migrant within 200 m (0 loaded in all).", host.TypeText("mc_near"));
-            Real(host, 2);
+            NextToCreatures(host, 2);
             var lines = host.Type("mc_near");
             Assert.Equal("2 migrant(s) within 200 m:", lines[0]);
             Assert.All(lines.Skip(1), l => Assert.Matches(@"^Boar group 1 member \d health 40/40 level 1  [\d.]+ m  owner me  wp 1 ", l));
@@ -161,7 +158,7 @@ namespace MigratingCreatures.Tests
         public void Clear_RemovesEveryGroupAndItsCreatures()
         {
             using var host = World();
-            MigrationGroup real = Real(host, 2);
+            MigrationGroup real = NextToCreatures(host, 2);
             Host.Spawn("Wolf", 1);
             var creatures = real.Live.Keys.Select(id => ZDOMan.instance.GetZDO(id)).ToList();
             Assert.Equal("Removed 2 group(s) and their creatures.", host.TypeText("mc_clear"));

@@ -10,17 +10,6 @@ namespace MigratingCreatures.Tests
     {
         private const string Steady = "[4 - Travel]\nPurposefulChance = 1\nMidLegSwitchChance = 0\nRestChance = 0\nStopChance = 0\n";
 
-        /// <summary>Creates a group, brings the player 40 m from it and runs frames until its creatures are loaded.</summary>
-        private static MigrationGroup Real(Host host, string name, int count)
-        {
-            MigrationGroup g = Host.Spawn(name, count);
-            host.MovePlayer(g.WorldPos + new Vector2(40f, 0f));
-            host.Tick(1);
-            Assert.Equal(GroupState.Materialised, g.State);
-            host.Frames(4);
-            return g;
-        }
-
         private static List<MigrantTag> Tags(MigrationGroup g) => MigrantRegistry.All.Where(t => t.GroupId == g.GroupId).ToList();
 
         [Fact]
@@ -28,7 +17,7 @@ namespace MigratingCreatures.Tests
         {
             using var host = new Host();
             host.StartWorld();
-            MigrationGroup g = Real(host, "Boar", 3);
+            MigrationGroup g = host.Real("Boar", 3);
             Vector3 near = Player.m_localPlayer.transform.position + new Vector3(5f, 0f, 0f);
             GameObject local = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), near, Quaternion.identity);
 
@@ -49,7 +38,7 @@ namespace MigratingCreatures.Tests
         {
             using var host = new Host((Plugin.Guid + ".cfg", Steady));
             host.StartWorld();
-            MigrationGroup g = Real(host, "Boar", 3);
+            MigrationGroup g = host.Real("Boar", 3);
             MigrantTag leader = MigrantRegistry.Leader(g.GroupId);
             Assert.Equal(0, leader.MemberIndex);
             int start = leader.Zdo.GetInt(ZdoKeys.RouteIndex);
@@ -80,7 +69,7 @@ namespace MigratingCreatures.Tests
                 ZNetScene.instance.GetPrefab(name).GetComponent<MonsterAI>().m_viewRange = 0f;
             ZNetScene.instance.GetPrefab("Greydwarf").GetComponent<MonsterAI>().m_viewRange = 200f;
 
-            MigrationGroup band = Real(host, "FulingWarband", 3);
+            MigrationGroup band = host.Real("FulingWarband", 3);
             List<MigrantTag> mates = Tags(band);
             Assert.Equal(3, mates.Count);
             Player player = Player.m_localPlayer;
@@ -109,7 +98,7 @@ namespace MigratingCreatures.Tests
         {
             using var host = new Host();
             host.StartWorld();
-            MigrationGroup g = Real(host, "Boar", 2);
+            MigrationGroup g = host.Real("Boar", 2);
             foreach (ZDOID id in g.Live.Keys)
             {
                 ZDO zdo = ZDOMan.instance.GetZDO(id);

@@ -15,14 +15,6 @@ namespace MigratingCreatures.Tests
             return done + (g.Arrived ? 0f : Vector2.Distance(g.Route[g.RouteIndex - 1], g.LinePos));
         }
 
-        private static List<ZDO> ZdosOf(string prefab)
-        {
-            var list = new List<ZDO>();
-            int index = 0;
-            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefab, list, ref index)) { }
-            return list;
-        }
-
         [Fact]
         public void WorldStart_StateIsWrittenToTheHolderAndLoadedBackAfterReentering()
         {
@@ -205,8 +197,8 @@ namespace MigratingCreatures.Tests
             Assert.False(back.NeedsResolve);
             Assert.Equal(3, back.Live.Count);
             Assert.Equal(3, back.Count);
-            Assert.DoesNotContain(ZdosOf("Boar"), z => z.GetInt(ZdoKeys.Group) == 99);
-            Assert.Equal(3, ZdosOf("Boar").Count);
+            Assert.DoesNotContain(Host.ZdosOf("Boar"), z => z.GetInt(ZdoKeys.Group) == 99);
+            Assert.Equal(3, Host.ZdosOf("Boar").Count);
         }
     }
 }

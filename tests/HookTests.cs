@@ -8,15 +8,6 @@ namespace MigratingCreatures.Tests
     /// <summary>Jobs 17-20: the hooks change what the stand-in game does.</summary>
     public class HookTests
     {
-        private static MigrationGroup Real(Host host, string name, int count)
-        {
-            MigrationGroup g = Host.Spawn(name, count);
-            host.MovePlayer(g.WorldPos + new Vector2(40f, 0f));
-            host.Tick(1);
-            host.Frames(4);
-            return g;
-        }
-
         private static List<ZDO> Zdos(MigrationGroup g) => g.Live.Keys.Select(id => ZDOMan.instance.GetZDO(id)).ToList();
 
         private static GameObject Local(string prefab, Vector2 at) =>
@@ -29,7 +20,7 @@ namespace MigratingCreatures.Tests
             host.StartWorld();
             Assert.True(EnvMan.IsDay());
             ZNetScene.instance.GetPrefab("Boar").GetComponent<MonsterAI>().m_despawnInDay = true;
-            MigrationGroup g = Real(host, "Boar", 2);
+            MigrationGroup g = host.Real("Boar", 2);
             GameObject local = Local("Boar", TravelRules.XZ(Player.m_localPlayer.transform.position) + new Vector2(5f, 0f));
             host.Frames(2);
             Assert.True(local == null);
@@ -50,12 +41,10 @@ namespace MigratingCreatures.Tests
         {
             using var host = new Host();
             host.StartWorld();
-            MigrationGroup g = Real(host, "Boar", 3);
+            MigrationGroup g = host.Real("Boar", 3);
             GameObject prefab = ZNetScene.instance.GetPrefab("Boar");
             Vector3 herd = ZDOMan.instance.GetZDO(g.Live.Keys.First()).GetPosition();
-            var all = new List<ZDO>();
-            int index = 0;
-            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("Boar", all, ref index)) { }
+            List<ZDO> all = Host.ZdosOf("Boar");
             Assert.Equal(0, SpawnSystem.GetNrOfZDOInstances(prefab, all, false));
             Assert.Equal(0, SpawnSystem.GetNrOfInstances(prefab, herd, 100f, false, false));
             Assert.Equal(3, SpawnSystem.GetNrOfInstances(prefab, herd, 100f, false, true));
@@ -66,9 +55,7 @@ namespace MigratingCreatures.Tests
             spawner.transform.position = herd;
             spawner.AddComponent<SpawnSystem>().m_spawners.Add(new SpawnSystem.SpawnData { m_prefab = prefab, m_maxSpawned = 2, m_spawnDistance = 3f });
             host.Frames(400);
-            all.Clear();
-            index = 0;
-            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("Boar", all, ref index)) { }
+            all = Host.ZdosOf("Boar");
             Assert.Equal(2, all.Count(z => !Migrants.IsMigrant(z)));
             Assert.Equal(2, SpawnSystem.GetNrOfZDOInstances(prefab, all, false));
             Assert.True(SpawnSystem.HaveInstanceInRange(prefab, all.First(z => !Migrants.IsMigrant(z)).GetPosition(), 1f));
@@ -79,7 +66,7 @@ namespace MigratingCreatures.Tests
         {
             using var host = new Host();
             host.StartWorld();
-            MigrationGroup g = Real(host, "Greydwarf", 1);
+            MigrationGroup g = host.Real("Greydwarf", 1);
             ZDO migrant = Zdos(g)[0];
             Assert.False(migrant.GetBool("MonsterAI.m_attackPlayerObjects".GetStableHashCode(), true));
             Assert.False(ZNetScene.instance.FindInstance(migrant).GetComponent<MonsterAI>().m_attackPlayerObjects);

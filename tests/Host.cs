@@ -65,6 +65,26 @@ namespace MigratingCreatures.Tests
             return group;
         }
 
+        /// <summary>Creates a group, brings the player 40 m from it and runs frames until its creatures are loaded.</summary>
+        internal MigrationGroup Real(string name, int count)
+        {
+            MigrationGroup g = Spawn(name, count);
+            MovePlayer(g.WorldPos + new Vector2(40f, 0f));
+            Tick(1);
+            Assert.Equal(GroupState.Materialised, g.State);
+            Frames(4);
+            return g;
+        }
+
+        /// <summary>Every object of a prefab, scanned the way the plug-in scans.</summary>
+        internal static List<ZDO> ZdosOf(string prefab)
+        {
+            var list = new List<ZDO>();
+            int index = 0;
+            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefab, list, ref index)) { }
+            return list;
+        }
+
         internal void Frames(int count, float dt = 0.25f)
         {
             for (int i = 0; i < count; i++) Engine.Step(dt);
