@@ -31,12 +31,10 @@ public class Terminal
     {
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Description = description;
             Action = action;
             commands[command.ToLowerInvariant()] = this;
         }
 
-        public string Description { get; }
         public ConsoleEvent Action { get; }
     }
 

@@ -215,8 +215,8 @@ public class MonsterAI : BaseAI
 {
     public bool m_attackPlayerObjects = true;
     public bool m_despawnInDay;
-    public float m_attackInterval = 2f;
-    public float m_structureDamage = 25f;
+    private const float AttackInterval = 2f;
+    private const float StructureDamage = 25f;
     private Character m_targetCreature;
     private StaticTarget m_targetStatic;
     private float m_nextAttack;
@@ -241,8 +241,8 @@ public class MonsterAI : BaseAI
         {
             if (MoveTo(dt, m_targetStatic.transform.position, 2.5f, true) && Time.time >= m_nextAttack)
             {
-                m_nextAttack = Time.time + m_attackInterval;
-                var hit = new HitData { m_attacker = m_nview.GetZDO().m_uid, m_damage = m_structureDamage };
+                m_nextAttack = Time.time + AttackInterval;
+                var hit = new HitData { m_attacker = m_nview.GetZDO().m_uid, m_damage = StructureDamage };
                 m_targetStatic.GetComponent<WearNTear>()?.RPC_Damage(ZDOMan.GetSessionID(), hit);
             }
         }

@@ -19,7 +19,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
-    public override string ToString() => UserID + ":" + ID;
 }
 
 public class ZDO
@@ -32,10 +31,10 @@ public class ZDO
     private int prefab;
     private Vector3 position;
     private Quaternion rotation = Quaternion.identity;
-    private readonly Dictionary<int, int> ints = new Dictionary<int, int>();
-    private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
-    private readonly Dictionary<int, string> strings = new Dictionary<int, string>();
-    private readonly Dictionary<int, Vector3> vecs = new Dictionary<int, Vector3>();
+    private Dictionary<int, int> ints = new Dictionary<int, int>();
+    private Dictionary<int, float> floats = new Dictionary<int, float>();
+    private Dictionary<int, string> strings = new Dictionary<int, string>();
+    private Dictionary<int, Vector3> vecs = new Dictionary<int, Vector3>();
 
     internal ZDO(ZDOID id) { m_uid = id; }
 
@@ -85,11 +84,10 @@ public class ZDO
     {
         var copy = (ZDO)MemberwiseClone();
         copy.owner = 0;
-        foreach (var field in new[] { "ints", "floats", "strings", "vecs" })
-        {
-            FieldInfo f = typeof(ZDO).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance);
-            f.SetValue(copy, Activator.CreateInstance(f.FieldType, f.GetValue(this)));
-        }
+        copy.ints = new Dictionary<int, int>(ints);
+        copy.floats = new Dictionary<int, float>(floats);
+        copy.strings = new Dictionary<int, string>(strings);
+        copy.vecs = new Dictionary<int, Vector3>(vecs);
         return copy;
     }
 }

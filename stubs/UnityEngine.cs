@@ -27,7 +27,6 @@ namespace UnityEngine
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-        public override string ToString() => "(" + x.ToString("0.0") + ", " + y.ToString("0.0") + ")";
     }
 
     public struct Vector3
@@ -217,19 +216,11 @@ namespace UnityEngine
                 if (source is Transform) continue;
                 Component c = copy.Create(source.GetType());
                 foreach (FieldInfo f in source.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
-                    f.SetValue(c, CopyValue(f.GetValue(source)));
+                    f.SetValue(c, f.GetValue(source));
                 made.Add(c);
             }
             foreach (Component c in made) if (!c.destroyed) copy.Awaken(c);
             return copy;
-        }
-
-        private static object CopyValue(object value)
-        {
-            // Lists are copied so a clone never shares its prefab's list.
-            if (value is System.Collections.IList list && value.GetType().IsGenericType)
-                return Activator.CreateInstance(value.GetType(), list);
-            return value;
         }
 
         // Unity's comparison: a destroyed object equals null.
@@ -263,11 +254,10 @@ namespace UnityEngine
     public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
-        private Quaternion rot = Quaternion.identity;
 
         public Vector3 position { get; set; }
-        public Quaternion rotation { get => rot; set => rot = value; }
-        public Vector3 forward => rot * Vector3.forward;
+        public Quaternion rotation { get; set; } = Quaternion.identity;
+        public Vector3 forward => rotation * Vector3.forward;
         public Transform parent { get; private set; }
 
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -304,7 +294,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public bool activeSelf => active;
         public bool activeInHierarchy => !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)

@@ -76,6 +76,7 @@ namespace MigratingCreatures.Tests
             Reflect.SetTarget((MonsterAI)mates[0].AI, player);
             host.Frames(4);
             Assert.All(mates, t => Assert.Same(player, ((MonsterAI)t.AI).GetTargetCreature()));
+            Assert.All(mates.Skip(1), t => Assert.True(t.AI.IsAlerted()));
             Assert.All(mates, t => Assert.Equal(band.GroupId, t.Zdo.GetInt(ZdoKeys.Group)));
             mates[2].Zdo.Set(ZDOVars.s_tamed, true);
             host.Frames(4);
