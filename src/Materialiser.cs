@@ -368,6 +368,7 @@ namespace MigratingCreatures
 
             // Snapshot taken before advancing, to measure what this tick changed.
             var until = group.LinePos;
+            var at = group.WorldPos;
             var settling = group.ResumeState;
             var atIndex = group.RouteIndex;
 
@@ -427,7 +428,7 @@ namespace MigratingCreatures
             }
 
             // Shifted by the same offset rather than re-averaged from the ZDOs.
-            group.WorldPos += delta;
+            group.WorldPos = at + delta;
             group.MemberCentroid += delta;
         }
 

@@ -189,6 +189,7 @@ namespace UnityEngine
     {
         private string objectName;
         internal bool destroyed;
+        internal bool dying;
 
         public virtual string name { get => objectName; set => objectName = value; }
 
@@ -339,22 +340,24 @@ namespace UnityEngine
 
         internal void RemoveComponent(Component c)
         {
-            if (c.destroyed) return;
+            if (c.destroyed || c.dying) return;
+            c.dying = true;
+            // OnDestroy runs while the component still counts as alive; only afterwards does it equal null.
+            if (c.awoken) Engine.Send(c, "OnDestroy");
             c.destroyed = true;
             components.Remove(c);
-            if (c.awoken) Engine.Send(c, "OnDestroy");
         }
 
         internal void DestroyObject()
         {
-            if (destroyed) return;
+            if (destroyed || dying) return;
+            dying = true;
             foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyObject();
-            foreach (Component c in components.ToArray())
-            {
-                if (c is Transform) continue;
-                c.destroyed = true;
-                if (c.awoken) Engine.Send(c, "OnDestroy");
-            }
+            // Every OnDestroy runs while the object and its components still count as alive.
+            Component[] parts = components.ToArray();
+            foreach (Component c in parts)
+                if (!(c is Transform) && !c.destroyed && c.awoken) Engine.Send(c, "OnDestroy");
+            foreach (Component c in parts) c.destroyed = true;
             destroyed = true;
             transform.destroyed = true;
             all.Remove(this);

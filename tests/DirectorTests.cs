@@ -112,6 +112,8 @@ namespace MigratingCreatures.Tests
             host.Tick(1);
             Assert.Equal(GroupState.Materialised, g.State);
             Assert.Equal(3, g.Live.Count);
+            host.Frames(2);
+            Assert.Equal(3, MigrantRegistry.Count);
             Vector2 player = TravelRules.XZ(Player.m_localPlayer.transform.position);
             var zdos = g.Live.Keys.Select(id => ZDOMan.instance.GetZDO(id)).ToList();
             foreach (ZDO z in zdos)
@@ -125,7 +127,6 @@ namespace MigratingCreatures.Tests
             }
             Assert.Equal(new[] { 0, 1, 2 }, zdos.Select(z => z.GetInt(ZdoKeys.MemberIndex)).OrderBy(i => i));
 
-            host.Frames(2);
             ZDO hurt = zdos.First(z => z.GetInt(ZdoKeys.MemberIndex) == 1);
             hurt.Set(ZDOVars.s_health, 12.5f);
             host.MovePlayer(g.WorldPos + new Vector2(600f, 0f));
@@ -133,6 +134,7 @@ namespace MigratingCreatures.Tests
             host.Tick(1);
             Assert.NotEqual(GroupState.Materialised, g.State);
             Assert.Empty(g.Live);
+            Assert.Equal(0, MigrantRegistry.Count);
             Assert.All(zdos, z => Assert.False(z.IsValid()));
             Assert.Equal(12.5f, g.FindMember(1).Health);
             Assert.Equal(-1f, g.FindMember(0).Health);
@@ -157,6 +159,35 @@ namespace MigratingCreatures.Tests
             host.Frames(2);
             host.Tick(1);
             Assert.Empty(Director.State.Groups);
+        }
+
+        [Fact]
+        public void Tracking_ARealGroupNobodyRunsDriftsAlongItsRouteAndLoadsWhereItGotTo()
+        {
+            using var host = new Host((Plugin.Guid + ".cfg", "[2 - Distances]\nDematerialiseRadius = 400\n"));
+            host.StartWorld();
+            MigrationGroup g = host.Real("Boar", 2);
+            Vector2 start = g.WorldPos, way = g.Route[g.RouteIndex] - start;
+            host.MovePlayer(start + way * (300f / way.magnitude));
+            host.Frames(2);
+            Assert.Equal(0, MigrantRegistry.Count);
+            host.Tick(1);
+            host.Tick(1);
+            Vector2 before = g.WorldPos;
+            string log = Host.Output(() => host.Tick(5));
+            Assert.Contains("group 1 is real but nobody runs it yet; it keeps travelling on the map", log);
+            Assert.Equal(GroupState.Materialised, g.State);
+            Assert.True(Vector2.Distance(before, g.WorldPos) > 1f);
+            Vector2 got = g.WorldPos;
+            host.Tick(30);
+            Assert.True(Vector2.Distance(got, g.WorldPos) > 1f);
+
+            host.MovePlayer(g.WorldPos + new Vector2(40f, 0f));
+            host.Frames(2);
+            Assert.Equal(2, MigrantRegistry.Count);
+            Vector2 loaded = (TravelRules.XZ(MigrantRegistry.All[0].transform.position) + TravelRules.XZ(MigrantRegistry.All[1].transform.position)) / 2f;
+            Assert.True(Vector2.Distance(loaded, g.WorldPos) < 2f);
+            Assert.True(Vector2.Distance(start, g.WorldPos) > 20f);
         }
 
         [Fact]
