@@ -359,7 +359,6 @@ namespace UnityEngine
                 if (!(c is Transform) && !c.destroyed && c.awoken) Engine.Send(c, "OnDestroy");
             foreach (Component c in parts) c.destroyed = true;
             destroyed = true;
-            transform.destroyed = true;
             all.Remove(this);
         }
     }
