@@ -861,8 +861,10 @@ namespace MigratingCreatures
                 if (Plugin.LogEvents) Plugin.Event("group " + group.GroupId + " could not be rerouted around " + why + ": " + job.Reason + " (" + r.AttemptsUsed +
                     " attempts, " + r.Expansions + " steps, " + job.Milliseconds.ToString("0", CultureInfo.InvariantCulture) + " ms; " + r.Rejections() + "); it settles where it is");
                 // When the plan fails, the group stays in place until it expires instead of
-                // walking on through the ward.
-                group.State = GroupState.Stopped;
+                // walking on through the ward. A materialised herd stays tracked and keeps the
+                // stop for when it is handed back.
+                if (group.State == GroupState.Materialised) group.ResumeState = GroupState.Stopped;
+                else group.State = GroupState.Stopped;
                 group.StateUntil = GameTime.DaysToSeconds(group.ExpiryDay) + 60.0;
                 group.StopCenter = from;
                 return false;

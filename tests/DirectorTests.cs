@@ -208,6 +208,26 @@ namespace MigratingCreatures.Tests
         }
 
         [Fact]
+        public void Wards_ARealGroupWardedInWithNoWayOutStaysTrackedAndIsNotLoadedTwice()
+        {
+            using var host = new Host((Plugin.Guid + ".cfg", "[6 - Safety]\nWardExclusionRadius = 500\n"));
+            host.StartWorld();
+            MigrationGroup g = host.Real("Boar", 3);
+            for (int k = 0; k < 8; k++)
+            {
+                Vector2 at = g.WorldPos + new Vector2(Mathf.Cos(k * Mathf.PI / 4f), Mathf.Sin(k * Mathf.PI / 4f)) * 400f;
+                Object.Instantiate(ZNetScene.instance.GetPrefab("guard_stone"), new Vector3(at.x, WorldSampler.Height(at), at.y), Quaternion.identity);
+            }
+            WardIndex.ScanNow();
+            Assert.False(Director.Reroute(g, "a test"));
+            Assert.Equal(GroupState.Materialised, g.State);
+            Assert.Equal(GroupState.Stopped, g.ResumeState);
+            host.Tick(1);
+            host.Frames(2);
+            Assert.Equal(3, Host.ZdosOf("Boar").Count);
+        }
+
+        [Fact]
         public void AfterAReload_ARealGroupFindsItsCreaturesAndAStrayIsRemoved()
         {
             using var host = new Host();
