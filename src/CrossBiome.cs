@@ -395,7 +395,7 @@ internal static class BandTable
                 band.RequiresKeys.Clear();
                 // Keys are stored lower-cased and trimmed, and empty items between commas are
                 // dropped. A later RequiresKeys line replaces the earlier list.
-                foreach (string key2 in value.Split(new[] { ',' })) if (key2.Trim().Length > 0) band.RequiresKeys.Add(key2.Trim().ToLowerInvariant());
+                foreach (string required in value.Split(new[] { ',' })) if (required.Trim().Length > 0) band.RequiresKeys.Add(required.Trim().ToLowerInvariant());
                 return null;
             }
             case "speed":

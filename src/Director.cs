@@ -194,10 +194,10 @@ namespace MigratingCreatures
             // loaded is set first, so unreadable saved state is not read again. The director
             // starts fresh once and goes on.
             loaded = true;
-            string json = DirectorStore.Read();
+            string text = DirectorStore.Read();
             DirectorState parsed;
             string error = null;
-            if (json.Length > 0 && DirectorState.TryDeserialize(json, out parsed, out error))
+            if (text.Length > 0 && DirectorState.TryDeserialize(text, out parsed, out error))
             {
                 state = parsed;
                 for (int i = 0; i < state.Groups.Count; i++)
@@ -211,7 +211,7 @@ namespace MigratingCreatures
             }
             else
             {
-                if (json.Length > 0) Plugin.Log.LogWarning("Migrating Creatures: the saved director state could not be read (" + error +
+                if (text.Length > 0) Plugin.Log.LogWarning("Migrating Creatures: the saved director state could not be read (" + error +
                     "); starting fresh.");
                 state = new DirectorState();
                 MemberResolver.Request(state.Groups);
@@ -219,17 +219,17 @@ namespace MigratingCreatures
             }
             // The stored text becomes the baseline, so Save writes only when the state has
             // actually changed.
-            lastSaved = json;
+            lastSaved = text;
             nextTick = Time.time + 1f;
         }
 
         internal static void Save()
         {
             if (!Running) return;
-            string json = state.Serialize();
-            if (json == lastSaved) return;
-            DirectorStore.Write(json);
-            lastSaved = json;
+            string text = state.Serialize();
+            if (text == lastSaved) return;
+            DirectorStore.Write(text);
+            lastSaved = text;
         }
 
         private static void CollectPlayers()
@@ -290,15 +290,15 @@ namespace MigratingCreatures
                 // Route[RouteIndex - 1] is the start of the current leg and Route[RouteIndex] is
                 // its end.
                 Vector2 target = group.Route[group.RouteIndex];
-                Vector2 leg = group.Route[group.RouteIndex - 1];
-                float full = Vector2.Distance(group.LinePos, target);
-                float total = Vector2.Distance(leg, target);
+                Vector2 legStart = group.Route[group.RouteIndex - 1];
+                float toTarget = Vector2.Distance(group.LinePos, target);
+                float legLength = Vector2.Distance(legStart, target);
                 // The mode switch is decided once per leg, at its midpoint. For a 100 m leg with
                 // LinePos 80 m from the target, the group first walks 30 m to the midpoint, then
                 // rolls, then spends the rest of the time on the second half.
-                if (!group.LegSwitched && full > total * 0.5f)
+                if (!group.LegSwitched && toTarget > legLength * 0.5f)
                 {
-                    float firstHalf = full - total * 0.5f;
+                    float firstHalf = toTarget - legLength * 0.5f;
                     double firstTime = firstHalf / legSpeed;
                     // If the midpoint is not reached this tick, the group moves as far as the time
                     // allows. LegSwitched stays false so the midpoint roll still happens on a
@@ -320,7 +320,7 @@ namespace MigratingCreatures
                     // A group that starts a leg already past its midpoint, such as after a
                     // reroute, skips the switch roll for that leg.
                     if (!group.LegSwitched) group.LegSwitched = true;
-                    double legTime = full / legSpeed;
+                    double legTime = toTarget / legSpeed;
                     if (legTime > remaining)
                     {
                         Step(group, target, (float)(legSpeed * remaining));

@@ -367,9 +367,9 @@ namespace MigratingCreatures
             }
 
             // Snapshot taken before advancing, to measure what this tick changed.
-            var until = group.LinePos;
+            var lineAt = group.LinePos;
             var at = group.WorldPos;
-            var settling = group.ResumeState;
+            var stateAt = group.ResumeState;
             var atIndex = group.RouteIndex;
 
             // Advanced as a stored group would be.
@@ -380,10 +380,10 @@ namespace MigratingCreatures
             group.ResumeState = group.State;
             group.State = GroupState.Materialised;
 
-            var delta = group.LinePos - until;
+            var delta = group.LinePos - lineAt;
             // With under 0.1 m of movement and no state or leg change, the ZDOs are left
             // untouched.
-            if (delta.sqrMagnitude < 0.01f && group.ResumeState == settling && group.RouteIndex == atIndex)
+            if (delta.sqrMagnitude < 0.01f && group.ResumeState == stateAt && group.RouteIndex == atIndex)
             {
                 return; // nothing changed
             }

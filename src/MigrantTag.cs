@@ -755,17 +755,17 @@ namespace MigratingCreatures
         {
             return;
         }
-        ZDO lz = leader.Zdo;
-        if (lz == null)
+        ZDO leaderZdo = leader.Zdo;
+        if (leaderZdo == null)
         {
             return;
         }
         // Route progress only moves forward. A follower that is ahead keeps its own index.
-        int index = Mathf.Max(RouteIndex, lz.GetInt(ZdoKeys.RouteIndex, RouteIndex));
-        GroupState state = (GroupState)Mathf.Clamp(lz.GetInt(ZdoKeys.State, (int)State), 0, 2);
-        double until = lz.GetFloat(ZdoKeys.StateUntil, (float)StateUntil);
-        TravelMode mode = (TravelMode)Mathf.Clamp(lz.GetInt(ZdoKeys.Mode, (int)Mode), 0, 1);
-        bool switched = lz.GetInt(ZdoKeys.LegSwitched, LegSwitched ? 1 : 0) == 1;
+        int index = Mathf.Max(RouteIndex, leaderZdo.GetInt(ZdoKeys.RouteIndex, RouteIndex));
+        GroupState state = (GroupState)Mathf.Clamp(leaderZdo.GetInt(ZdoKeys.State, (int)State), 0, 2);
+        double until = leaderZdo.GetFloat(ZdoKeys.StateUntil, (float)StateUntil);
+        TravelMode mode = (TravelMode)Mathf.Clamp(leaderZdo.GetInt(ZdoKeys.Mode, (int)Mode), 0, 1);
+        bool switched = leaderZdo.GetInt(ZdoKeys.LegSwitched, LegSwitched ? 1 : 0) == 1;
         // StateUntil is stored as a float, so differences under 1 s are ignored. Otherwise
         // rounding would cause a rewrite every second.
         if (index == RouteIndex && state == State && mode == Mode && switched == LegSwitched && System.Math.Abs(until - StateUntil) < 1.0)
@@ -775,7 +775,7 @@ namespace MigratingCreatures
         RouteIndex = index;
         State = state;
         StateUntil = until;
-        Center = lz.GetVec3(ZdoKeys.Center, Center);
+        Center = leaderZdo.GetVec3(ZdoKeys.Center, Center);
         Mode = mode;
         LegSwitched = switched;
         WriteProgress(zdo);

@@ -893,10 +893,10 @@ namespace MigratingCreatures
                 int at = 0;
                 while (true)
                 {
-                    int lesser = at * 2 + 1;
-                    int right = lesser + 1;
+                    int left = at * 2 + 1;
+                    int right = left + 1;
                     int pick = at;
-                    if (lesser < keys.Count && priorities[lesser] < priorities[pick]) pick = lesser;
+                    if (left < keys.Count && priorities[left] < priorities[pick]) pick = left;
                     if (right < keys.Count && priorities[right] < priorities[pick]) pick = right;
                     if (pick == at) break;
                     Swap(at, pick);
