@@ -387,7 +387,7 @@ internal static class BandTable
                 if (value.Length == 0 || string.Equals(value, "auto", System.StringComparison.OrdinalIgnoreCase)) { band.Tier = -1; return null; }
                 // The out parameter overwrites Tier even when parsing fails, so it is put back to
                 // -1 (auto) on error.
-                if (!int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out band.Tier) || band.Tier < 0 || band.Tier > 7) { band.Tier = -1; return "Tier must be 0-" + 7 + " or auto"; }
+                if (!int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out band.Tier) || band.Tier < 0 || band.Tier > Progression.MaxTier) { band.Tier = -1; return "Tier must be 0-" + Progression.MaxTier + " or auto"; }
                 return null;
             }
             case "requireskeys": case "requireskey":

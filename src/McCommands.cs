@@ -110,7 +110,7 @@ namespace MigratingCreatures
             StringBuilder sb = new StringBuilder();
             // The status still prints when new groups are disabled; the flag is only noted after
             // the version.
-            sb.Append("Migrating Creatures").Append(' ').Append("0.2.0").Append(McConfig.Enabled.Value ? "" : " (new groups DISABLED)").Append('\n');
+            sb.Append(Plugin.Name).Append(' ').Append(Plugin.Version).Append(McConfig.Enabled.Value ? "" : " (new groups DISABLED)").Append('\n');
             sb.Append("Table: ").Append(MigrationTable.LastLoadSummary)
                 .Append("; bands: ").Append(BandTable.LastLoadSummary).Append(McConfig.BandsEnabled.Value ? "" : " (DISABLED)");
             if (McConfig.OnlyCreatureList.Count > 0)
@@ -510,7 +510,7 @@ namespace MigratingCreatures
                     int v;
                     // Only levels 0 to 7 are accepted. Anything else leaves the override unchanged
                     // and prints the usage.
-                    if (int.TryParse(args[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out v) && v >= 0 && v <= 7)
+                    if (int.TryParse(args[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out v) && v >= 0 && v <= Progression.MaxTier)
                     {
                         McConfig.ProgressionOverride.Value = v;
                     }

@@ -146,7 +146,7 @@ namespace MigratingCreatures
             BandWeightScale = B(config, Bands, "BandWeightScale", 1f, "Multiplies every band's Weight against the migration table's Frequency. 2 = bands twice as common.", new AcceptableValueRange<float>(0f, 100f));
             EarlyTierFactor = B(config, Bands, "EarlyTierFactor", 0.15f, "For every boss the world is short of a band's (or a hostile table row's) tier, its weight is multiplied by this. 0.15: one boss short = 15%, two = about 2%, four = 0.05%. 1 = progression does not matter.", new AcceptableValueRange<float>(0f, 1f));
             ProgressionKeys = B(config, Bands, "ProgressionKeys", "defeated_eikthyr, defeated_gdking, defeated_bonemass, defeated_dragon, defeated_goblinking, defeated_queen, defeated_fader", "Global keys that count as progress, one per tier (1 Black Forest ... 7 Deep North). The world's level is how many are set, in any order.");
-            ProgressionOverride = B(config, Bands, "ProgressionOverride", -1, "Testing: when 0 or more, the world's level is this instead of its boss keys (e.g. 0 = fresh world, 4 = Moder dead).", new AcceptableValueRange<int>(-1, 7));
+            ProgressionOverride = B(config, Bands, "ProgressionOverride", -1, "Testing: when 0 or more, the world's level is this instead of its boss keys (e.g. 0 = fresh world, 4 = Moder dead).", new AcceptableValueRange<int>(-1, Progression.MaxTier));
 
             LogEvents = B(config, Debug, "LogEvents", true, "One [mc] line in LogOutput.log per group created, materialised, dematerialised, rerouted, left or expired.");
             VerboseLogging = B(config, Debug, "VerboseLogging", false, "Extra diagnostics in LogOutput.log.");
