@@ -178,7 +178,7 @@ namespace MigratingCreatures
                 readySince = -1f;
                 return false;
             }
-            if ((!IsHeadless && Player.m_localPlayer == null))
+            if (!IsHeadless && Player.m_localPlayer == null)
             {
                 readySince = -1f;
                 return false;

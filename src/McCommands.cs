@@ -115,7 +115,7 @@ namespace MigratingCreatures
                 .Append("; bands: ").Append(BandTable.LastLoadSummary).Append(McConfig.BandsEnabled.Value ? "" : " (DISABLED)");
             if (McConfig.OnlyCreatureList.Count > 0)
             {
-                sb.Append(", only ").Append(string.Join(",", new List<string>(McConfig.OnlyCreatureList).ToArray()));
+                sb.Append(", only ").Append(string.Join(",", McConfig.OnlyCreatureList));
             }
             if (McConfig.SpeedOverride.Value > 0f)
             {

@@ -153,7 +153,7 @@ namespace MigratingCreatures
             if (e.Prefab.Length == 0) { error = "no creature prefab"; return null; }
             // The source must be exactly one flag. x & (x-1) clears the lowest set bit, so it is
             // zero only for a single bit. For example, Meadows|BlackForest fails.
-            if (!TryBiome(c[1], out e.Source) || e.Source == 0 || (((int)e.Source) & (((int)e.Source) - 1)) != 0)
+            if (!TryBiome(c[1], out e.Source) || e.Source == 0 || (e.Source & (e.Source - 1)) != 0)
             { error = "the source must be one biome ('" + c[1] + "')"; return null; }
             if (!TryBiomes(c[2], out e.Destinations) || e.Destinations == 0) { error = "unknown destination biome in '" + c[2] + "'"; return null; }
             int minCount;

@@ -125,7 +125,7 @@ namespace MigratingCreatures
                 result.Samples++;
                 // Destinations is a flag set; any one shared flag with the sampled biome is
                 // enough.
-                if (((int)WorldSampler.Biome(destination) & (int)request.Entry.Destinations) == 0) continue;
+                if ((WorldSampler.Biome(destination) & request.Entry.Destinations) == 0) continue;
                 if (!PointOk(request, destination, result)) continue;
                 // The water along the straight line is only an estimate: the route that
                 // connects the two is whatever the search returns. The 300 m allowance lets
@@ -169,7 +169,7 @@ namespace MigratingCreatures
                 spot = around + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * rng.Range(80f, 400f);
                 if (!WorldSampler.InsideWorld(spot)) continue;
                 result.Samples++;
-                if (((int)WorldSampler.Biome(spot) & (int)request.Entry.Destinations) == 0) continue;
+                if ((WorldSampler.Biome(spot) & request.Entry.Destinations) == 0) continue;
                 if (!PointOk(request, spot, result)) continue;
                 return true;
             }
@@ -329,7 +329,7 @@ namespace MigratingCreatures
             // than 0.2 m below the water level.
             if (WorldSampler.WaterLevel - h > 0.2f) { result.Water++; return false; }
             if (WorldSampler.LocalSlope(p, h) > McConfig.MaxSlopeDegrees.Value) { result.Slope++; return false; }
-            if (request.Entry.Avoid != Heightmap.Biome.None && ((int)WorldSampler.Biome(p) & (int)request.Entry.Avoid) != 0) { result.Avoid++; return false; }
+            if (request.Entry.Avoid != Heightmap.Biome.None && (WorldSampler.Biome(p) & request.Entry.Avoid) != 0) { result.Avoid++; return false; }
             if (WardIndex.Excluded(p)) { result.Ward++; return false; }
             return true;
         }
@@ -697,7 +697,7 @@ namespace MigratingCreatures
                 // non-swimmer gets a closed one.
                 info.Water = WorldSampler.WaterLevel - info.Height > wade;
                 if (info.Water && !request.CanSwim) { result.Water++; return info; }
-                if (checkBiome && ((int)WorldSampler.Biome(p) & (int)request.Entry.Avoid) != 0) { result.Avoid++; return info; }
+                if (checkBiome && (WorldSampler.Biome(p) & request.Entry.Avoid) != 0) { result.Avoid++; return info; }
                 if (WardIndex.Excluded(p)) { result.Ward++; return info; }
                 info.Open = true;
                 // The weight lies between 1 and 1 + NoiseStrength, that is 1 to 1.8. Each attempt
