@@ -260,7 +260,7 @@ namespace MigratingCreatures
             return nearest;
         }
 
-        // The travel clock alone, for repro tools: the same code the director runs.
+        // The travel clock alone, for Drift: the same code the director runs.
         internal static void AdvanceGroup(MigrationGroup group, double now, double dt) { Advance(group, now, dt); }
 
         private static void Advance(MigrationGroup group, double now, double dt)
@@ -370,8 +370,8 @@ namespace MigratingCreatures
             group.LinePos = group.LinePos + gap / dist * metres;
         }
 
-        // The draws and pause lengths happen here, in order, whether the travel is live
-        // or a repro clock.
+        // The draws and pause lengths happen here, in order, whether the group travels on paper
+        // or drifts while real.
         private static void ArriveAtWaypoint(MigrationGroup group, double when, TravelParams travel)
         {
             int index = group.RouteIndex;
@@ -748,13 +748,13 @@ namespace MigratingCreatures
 
         // The row's weight right now and, at zero, why. Bands must be on, under MaxBands, in window
         // and with their progression keys; their weights are scaled by BandWeightScale first.
-        // Then the creature's tier scales it against the world's level. `mc_bands` and `mc_table`
-        // read this, so the why matches the roll.
+        // Then the creature's tier scales it against the world's level. `mc_bands` reads this, so
+        // the why matches the roll.
         internal static float WeightNow(MigrationEntry entry, int level, int bandsTravelling, out string why)
         {
             why = null;
             // These checks run in a fixed order, and the first one that fails sets why. mc_bands
-            // and mc_table show that same reason.
+            // shows that same reason.
             if (entry.Frequency <= 0f) { why = "weight 0"; return 0f; }
             if (!McConfig.CreatureAllowed(entry.Name)) { why = "not in OnlyCreatures"; return 0f; }
             if (ZNetScene.instance == null || ZNetScene.instance.GetPrefab(entry.Prefab) == null) { why = "no prefab " + entry.Prefab; return 0f; }

@@ -334,7 +334,7 @@ namespace MigratingCreatures
             return true;
         }
 
-        // Nearest dry point that lies outside every spawner's exclusion, searched outward in
+        // Nearest dry point that lies outside every ward's exclusion, searched outward in
         // rings. A group caught inside an exclusion steps out to it and carries on from there.
         private static bool TryEscapeWard(Vector2 from, out Vector2 escape)
         {
@@ -354,7 +354,7 @@ namespace MigratingCreatures
             return false;
         }
 
-        // Whether a group's remaining route enters any spawner's exclusion. Only the ground
+        // Whether a group's remaining route enters any ward's exclusion. Only the ground
         // still ahead of the group is inspected.
         internal static bool RemainingTouchesWard(MigrationGroup group)
         {
