@@ -124,17 +124,17 @@ namespace MigratingCreatures
 
         private void ReadProgress(ZDO zdo)
         {
-        // RouteIndex starts at 1, because index 0 is the start of the first leg. It may equal
-        // route.Count, which means the route is finished. With a 5-point route it is clamped to
-        // 1..5.
-        RouteIndex = Mathf.Clamp(zdo.GetInt(ZdoKeys.RouteIndex, 1), 1, Mathf.Max(1, route.Count));
-        State = (GroupState)Mathf.Clamp(zdo.GetInt(ZdoKeys.State), 0, 2);
-        StateUntil = zdo.GetFloat(ZdoKeys.StateUntil, 0f);
-        Center = zdo.GetVec3(ZdoKeys.Center, transform.position);
-        // Values outside the enum range that are read from the shared object are clamped instead
-        // of cast blindly. The same applies to State.
-        Mode = (TravelMode)Mathf.Clamp(zdo.GetInt(ZdoKeys.Mode, 1), 0, 1);
-        LegSwitched = zdo.GetInt(ZdoKeys.LegSwitched) == 1;
+            // RouteIndex starts at 1, because index 0 is the start of the first leg. It may equal
+            // route.Count, which means the route is finished. With a 5-point route it is clamped to
+            // 1..5.
+            RouteIndex = Mathf.Clamp(zdo.GetInt(ZdoKeys.RouteIndex, 1), 1, Mathf.Max(1, route.Count));
+            State = (GroupState)Mathf.Clamp(zdo.GetInt(ZdoKeys.State), 0, 2);
+            StateUntil = zdo.GetFloat(ZdoKeys.StateUntil, 0f);
+            Center = zdo.GetVec3(ZdoKeys.Center, transform.position);
+            // Values outside the enum range that are read from the shared object are clamped instead
+            // of cast blindly. The same applies to State.
+            Mode = (TravelMode)Mathf.Clamp(zdo.GetInt(ZdoKeys.Mode, 1), 0, 1);
+            LegSwitched = zdo.GetInt(ZdoKeys.LegSwitched) == 1;
         }
 
         private void OnDestroy()
@@ -340,73 +340,73 @@ namespace MigratingCreatures
 
         private void Leave(ZDO zdo, string reason)
         {
-        int was = GroupId;
-        GroupId = 0;
-        zdo.Set(ZdoKeys.Group, 0);
-        zdo.Set(ZdoKeys.LeftReason, reason);
-        // Only taming clears the migrant flag. Creatures that leave for other reasons stay tagged
-        // but are no longer in a band.
-        if (reason == "tamed")
-        {
-            zdo.Set(ZdoKeys.Migrant, 0);
-            MigrantFlag = false;
-        }
-        Reflect.SetSpawnPoint(AI, transform.position);
-        zdo.Set(ZDOVars.s_spawnPoint, transform.position);
-        if (Plugin.LogEvents)
-        {
-            Plugin.Event("left group " + was + ": member " + MemberIndex + " " + Utils.GetPrefabName(gameObject) + " (" + reason + ") at " + Fmt(transform.position));
-        }
-    }
-
-    internal bool Idle(float dt)
-    {
-        if (!InGroup || !Reflect.HerdControlAvailable || route.Count < 2 || !IsOwner)
-        {
-            return false;
-        }
-        MigrantTag leader = MigrantRegistry.Leader(GroupId);
-        // A member more than FollowTooFar (70) from the leader, or with no other leader, leads
-        // itself. A straggler therefore keeps moving along the route instead of chasing the band.
-        if (leader == null || leader == this || Utils.DistanceXZ(leader.Position, transform.position) > FollowTooFar)
-        {
-            // BecomeLeader runs only on the change into leading, so the progress is not recomputed
-            // every tick.
-            if (!wasLeader)
+            int was = GroupId;
+            GroupId = 0;
+            zdo.Set(ZdoKeys.Group, 0);
+            zdo.Set(ZdoKeys.LeftReason, reason);
+            // Only taming clears the migrant flag. Creatures that leave for other reasons stay tagged
+            // but are no longer in a band.
+            if (reason == "tamed")
             {
-                BecomeLeader();
+                zdo.Set(ZdoKeys.Migrant, 0);
+                MigrantFlag = false;
             }
-            wasLeader = true;
-            LeaderIdle(dt);
+            Reflect.SetSpawnPoint(AI, transform.position);
+            zdo.Set(ZDOVars.s_spawnPoint, transform.position);
+            if (Plugin.LogEvents)
+            {
+                Plugin.Event("left group " + was + ": member " + MemberIndex + " " + Utils.GetPrefabName(gameObject) + " (" + reason + ") at " + Fmt(transform.position));
+            }
         }
-        else
+
+        internal bool Idle(float dt)
         {
-            wasLeader = false;
-            FollowIdle(dt, leader);
+            if (!InGroup || !Reflect.HerdControlAvailable || route.Count < 2 || !IsOwner)
+            {
+                return false;
+            }
+            MigrantTag leader = MigrantRegistry.Leader(GroupId);
+            // A member more than FollowTooFar (70) from the leader, or with no other leader, leads
+            // itself. A straggler therefore keeps moving along the route instead of chasing the band.
+            if (leader == null || leader == this || Utils.DistanceXZ(leader.Position, transform.position) > FollowTooFar)
+            {
+                // BecomeLeader runs only on the change into leading, so the progress is not recomputed
+                // every tick.
+                if (!wasLeader)
+                {
+                    BecomeLeader();
+                }
+                wasLeader = true;
+                LeaderIdle(dt);
+            }
+            else
+            {
+                wasLeader = false;
+                FollowIdle(dt, leader);
+            }
+            return true;
         }
-        return true;
-    }
 
-    private void BecomeLeader()
-    {
-        // The progress index is recomputed from where the creature actually stands, because a
-        // former follower may be ahead of or behind the stored index.
-        RouteIndex = TravelRules.ProgressIndex(route, TravelRules.XZ(transform.position), RouteIndex);
-        ResetSteering();
-        haveRangeTarget = false;
-        progressIndex = -1;
-    }
+        private void BecomeLeader()
+        {
+            // The progress index is recomputed from where the creature actually stands, because a
+            // former follower may be ahead of or behind the stored index.
+            RouteIndex = TravelRules.ProgressIndex(route, TravelRules.XZ(transform.position), RouteIndex);
+            ResetSteering();
+            haveRangeTarget = false;
+            progressIndex = -1;
+        }
 
-    private void ResetSteering()
-    {
-        haveSteer = false;
-        steerBias = 0f;
-        steerFailures = 0;
-        nextFailureCountAt = 0f;
-        directUntil = 0f;
-    }
+        private void ResetSteering()
+        {
+            haveSteer = false;
+            steerBias = 0f;
+            steerFailures = 0;
+            nextFailureCountAt = 0f;
+            directUntil = 0f;
+        }
 
-    private void LeaderIdle(float dt)
+        private void LeaderIdle(float dt)
         {
             double now = GameTime.NowSeconds;
             ZDO zdo = view.GetZDO();
@@ -750,64 +750,64 @@ namespace MigratingCreatures
 
         private void MirrorLeader(ZDO zdo)
         {
-        MigrantTag leader = MigrantRegistry.Leader(GroupId);
-        if (leader == null || leader == this)
-        {
-            return;
+            MigrantTag leader = MigrantRegistry.Leader(GroupId);
+            if (leader == null || leader == this)
+            {
+                return;
+            }
+            ZDO leaderZdo = leader.Zdo;
+            if (leaderZdo == null)
+            {
+                return;
+            }
+            // Route progress only moves forward. A follower that is ahead keeps its own index.
+            int index = Mathf.Max(RouteIndex, leaderZdo.GetInt(ZdoKeys.RouteIndex, RouteIndex));
+            GroupState state = (GroupState)Mathf.Clamp(leaderZdo.GetInt(ZdoKeys.State, (int)State), 0, 2);
+            double until = leaderZdo.GetFloat(ZdoKeys.StateUntil, (float)StateUntil);
+            TravelMode mode = (TravelMode)Mathf.Clamp(leaderZdo.GetInt(ZdoKeys.Mode, (int)Mode), 0, 1);
+            bool switched = leaderZdo.GetInt(ZdoKeys.LegSwitched, LegSwitched ? 1 : 0) == 1;
+            // StateUntil is stored as a float, so differences under 1 s are ignored. Otherwise
+            // rounding would cause a rewrite every second.
+            if (index == RouteIndex && state == State && mode == Mode && switched == LegSwitched && System.Math.Abs(until - StateUntil) < 1.0)
+            {
+                return;
+            }
+            RouteIndex = index;
+            State = state;
+            StateUntil = until;
+            Center = leaderZdo.GetVec3(ZdoKeys.Center, Center);
+            Mode = mode;
+            LegSwitched = switched;
+            WriteProgress(zdo);
         }
-        ZDO leaderZdo = leader.Zdo;
-        if (leaderZdo == null)
-        {
-            return;
-        }
-        // Route progress only moves forward. A follower that is ahead keeps its own index.
-        int index = Mathf.Max(RouteIndex, leaderZdo.GetInt(ZdoKeys.RouteIndex, RouteIndex));
-        GroupState state = (GroupState)Mathf.Clamp(leaderZdo.GetInt(ZdoKeys.State, (int)State), 0, 2);
-        double until = leaderZdo.GetFloat(ZdoKeys.StateUntil, (float)StateUntil);
-        TravelMode mode = (TravelMode)Mathf.Clamp(leaderZdo.GetInt(ZdoKeys.Mode, (int)Mode), 0, 1);
-        bool switched = leaderZdo.GetInt(ZdoKeys.LegSwitched, LegSwitched ? 1 : 0) == 1;
-        // StateUntil is stored as a float, so differences under 1 s are ignored. Otherwise
-        // rounding would cause a rewrite every second.
-        if (index == RouteIndex && state == State && mode == Mode && switched == LegSwitched && System.Math.Abs(until - StateUntil) < 1.0)
-        {
-            return;
-        }
-        RouteIndex = index;
-        State = state;
-        StateUntil = until;
-        Center = leaderZdo.GetVec3(ZdoKeys.Center, Center);
-        Mode = mode;
-        LegSwitched = switched;
-        WriteProgress(zdo);
-    }
 
-    private void WriteProgress(ZDO zdo)
-    {
-        // Only the owner writes, so non-owners cannot overwrite shared progress with their local
-        // copy.
-        if (zdo == null || !IsOwner)
+        private void WriteProgress(ZDO zdo)
         {
-            return;
+            // Only the owner writes, so non-owners cannot overwrite shared progress with their local
+            // copy.
+            if (zdo == null || !IsOwner)
+            {
+                return;
+            }
+            zdo.Set(ZdoKeys.RouteIndex, RouteIndex);
+            zdo.Set(ZdoKeys.State, (int)State);
+            zdo.Set(ZdoKeys.StateUntil, (float)StateUntil);
+            zdo.Set(ZdoKeys.Center, Center);
+            zdo.Set(ZdoKeys.Mode, (int)Mode);
+            zdo.Set(ZdoKeys.LegSwitched, LegSwitched ? 1 : 0);
         }
-        zdo.Set(ZdoKeys.RouteIndex, RouteIndex);
-        zdo.Set(ZdoKeys.State, (int)State);
-        zdo.Set(ZdoKeys.StateUntil, (float)StateUntil);
-        zdo.Set(ZdoKeys.Center, Center);
-        zdo.Set(ZdoKeys.Mode, (int)Mode);
-        zdo.Set(ZdoKeys.LegSwitched, LegSwitched ? 1 : 0);
-    }
 
-    private bool TryGroundPoint(Vector2 xz, out Vector3 point)
-    {
-        point = new Vector3(xz.x, transform.position.y, xz.y);
-        float ground;
-        if (ZoneSystem.instance == null || !ZoneSystem.instance.GetGroundHeight(point, out ground))
+        private bool TryGroundPoint(Vector2 xz, out Vector3 point)
         {
-            return false;
+            point = new Vector3(xz.x, transform.position.y, xz.y);
+            float ground;
+            if (ZoneSystem.instance == null || !ZoneSystem.instance.GetGroundHeight(point, out ground))
+            {
+                return false;
+            }
+            point.y = ground;
+            return true;
         }
-        point.y = ground;
-        return true;
-    }
 
         private static Vector2 Rotate(Vector2 v, float degrees)
         {
